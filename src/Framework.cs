@@ -202,6 +202,7 @@ public class Framework : MonoBehaviour {
 		s_hot = Hot.Create();
 		s_sdk = Sdk.Create();
 		s_version = s_sdk.GetVersionInfo();
+		s_log = s_version.GetStr("log", s_log);
 		ShellData.Load();
 		var clientIdx = (int)ShellData.GetInt("clientIdx", -1);
 		if (clientIdx == 0 || clientIdx == 1) {

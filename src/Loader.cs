@@ -241,8 +241,13 @@ namespace Shell
 			}
 
 			// With cfg2 to cfg4 present, count stops at 5 and three decodes are awaited. When none
-			// are present this is 0, and the step never reports.
+			// are present this is 0, and the step reports at once.
 			int leftCnt = count - 2;
+			if (leftCnt == 0)
+			{
+				OnOneGameInitFinish();
+				return;
+			}
 
 			wwwLoader.onOneFinish =
 			delegate (WWW www)
