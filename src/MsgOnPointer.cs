@@ -4,42 +4,34 @@ using UnityEngine.EventSystems;
 
 namespace Shell {
 /// Pointer events of an object, handed to the handler that Click sets.
-public class MsgOnPointerClick : MonoBehaviour, IPointerClickHandler {
+public class MsgOnPointer : MonoBehaviour {
 	Action<PointerEventData> _handler;
 
 	public void SetHandler(Action<PointerEventData> handler) {
 		_handler = handler;
 	}
 
+	protected void Call(PointerEventData eventData) {
+		if (_handler != null)
+			_handler(eventData);
+	}
+}
+
+public class MsgOnPointerClick : MsgOnPointer, IPointerClickHandler {
 	public void OnPointerClick(PointerEventData eventData) {
-		if (_handler != null)
-			_handler(eventData);
+		Call(eventData);
 	}
 }
 
-public class MsgOnPointerDown : MonoBehaviour, IPointerDownHandler {
-	Action<PointerEventData> _handler;
-
-	public void SetHandler(Action<PointerEventData> handler) {
-		_handler = handler;
-	}
-
+public class MsgOnPointerDown : MsgOnPointer, IPointerDownHandler {
 	public void OnPointerDown(PointerEventData eventData) {
-		if (_handler != null)
-			_handler(eventData);
+		Call(eventData);
 	}
 }
 
-public class MsgOnPointerUp : MonoBehaviour, IPointerUpHandler {
-	Action<PointerEventData> _handler;
-
-	public void SetHandler(Action<PointerEventData> handler) {
-		_handler = handler;
-	}
-
+public class MsgOnPointerUp : MsgOnPointer, IPointerUpHandler {
 	public void OnPointerUp(PointerEventData eventData) {
-		if (_handler != null)
-			_handler(eventData);
+		Call(eventData);
 	}
 }
 
