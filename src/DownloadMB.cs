@@ -24,10 +24,10 @@ public class DownloadFile {
 		_checkCrc = checkCrc;
 	}
 
-	internal void Fetch(HttpClient client, ref long size) {
+	internal void Fetch(ref long size) {
 		error = null;
 		try {
-			var resp = client.GetAsync(dir + "/" + shortFile, HttpCompletionOption.ResponseHeadersRead).Result;
+			var resp = Http.s_client.GetAsync(dir + "/" + shortFile, HttpCompletionOption.ResponseHeadersRead).Result;
 			if (!resp.IsSuccessStatusCode) {
 				error = "" + (int)resp.StatusCode;
 				return;
@@ -59,21 +59,19 @@ public class DownloadFile {
 /// Downloads a list of files on a worker thread; onProgress(bytesSoFar, bytesInLastHalfSecond)
 /// every half second, onDone on the main thread with the failed files in lstError.
 public class DownloadMB : MonoBehaviour {
-	static HttpClient s_client = new HttpClient();
-	static DownloadMB s_inst;
 	static Action s_onDone;
 	static Action<long, long> s_onProgress;
 	static long s_size;
 	static long s_lastSize;
 	static bool s_busy;
-	float _nextTime;
+	static float s_nextTime;
 
 	public static List<DownloadFile> lstError = new List<DownloadFile>();
 
 	public static void Init() {
 		var go = new GameObject("DownloadMB");
 		DontDestroyOnLoad(go);
-		s_inst = go.AddComponent<DownloadMB>();
+		go.AddComponent<DownloadMB>();
 	}
 
 	public static void Download(List<DownloadFile> lst, Action onDone, Action<long, long> onProgress = null) {
@@ -82,10 +80,10 @@ public class DownloadMB : MonoBehaviour {
 		s_size = 0;
 		s_lastSize = 0;
 		s_busy = true;
-		s_inst._nextTime = Time.time + 0.5f;
+		s_nextTime = Time.time + 0.5f;
 		ThreadMB.RunAsync(() => {
 			foreach (var f in lst) {
-				f.Fetch(s_client, ref s_size);
+				f.Fetch(ref s_size);
 			}
 			ThreadMB.RunOnMainThread(() => {
 				s_busy = false;
@@ -101,11 +99,11 @@ public class DownloadMB : MonoBehaviour {
 	}
 
 	void Update() {
-		if (s_busy && s_onProgress != null && Time.time >= _nextTime) {
+		if (s_busy && s_onProgress != null && Time.time >= s_nextTime) {
 			var size = Interlocked.Read(ref s_size);
 			s_onProgress(size, size - s_lastSize);
 			s_lastSize = size;
-			_nextTime = Time.time + 0.5f;
+			s_nextTime = Time.time + 0.5f;
 		}
 	}
 }

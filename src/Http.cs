@@ -5,7 +5,7 @@ using System.Net.Http;
 namespace Shell {
 /// A request with params: a GET with a query (root server), or a form POST (stats server).
 public class Http {
-	static HttpClient s_client = new HttpClient();
+	internal static HttpClient s_client = new HttpClient();
 	string _url;
 	bool _get;
 	List<KeyValuePair<string, string>> _lstParam = new List<KeyValuePair<string, string>>();
