@@ -42,8 +42,8 @@ namespace Shell
                 {
                     string key = arr[0];
                     string txt = arr[1];
-                    // A key repeated in the file makes Add throw and stops the load.
-                    _dic.Add(key, txt);
+                    // A key repeated in the file keeps its last value.
+                    _dic[key] = txt;
                 }
                 else
                 {
@@ -90,9 +90,8 @@ namespace Shell
             if (_dic.TryGetValue(name, out exist))
             {
                 int result= 0;
-                // A stored value that cannot be parsed returns 0, not def.
-                int.TryParse(exist, out result);
-                return result;
+                // A stored value that cannot be parsed returns def.
+                return int.TryParse(exist, out result) ? result : def;
             }
             else
             {

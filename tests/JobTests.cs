@@ -265,7 +265,15 @@ public class JobTests {
 
 	[Fact]
 	public void ShellDataIsSavedAndLoadedAgain() {
-		using (var w = new World().Start()) {
+		using (var w = new World()) {
+			var version = w.install + "/assets/version.txt";
+			File.WriteAllText(version, File.ReadAllText(version).Replace("\"clientIdx\":0", "\"clientIdx\":1"));
+			Directory.CreateDirectory(w.data);
+			File.WriteAllText(w.data + "/ShellData.txt", "clientIdx|abc\nUDID|111\nUDID|222\n");
+			w.Start();
+			Assert.Equal(1, Framework.s_version.GetInt("clientIdx", 0));
+			Assert.Equal("222", ShellData.GetStr("UDID"));
+			Assert.True(w.Until(() => w.Stats().Contains("ClientStart")));
 			ShellData.SetInt("resolution", 720);
 			ShellData.SetStr("name", "Ann");
 			ShellData.Load();
