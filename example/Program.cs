@@ -36,8 +36,15 @@ public static class Program {
 		while (!Host.quit) {
 			Host.Frame();
 			string line;
-			while (queLine.TryDequeue(out line))
-				Play(line.Trim(), framework);
+			while (queLine.TryDequeue(out line)) {
+				try {
+					Play(line.Trim(), framework);
+				}
+				catch (Exception e) {
+					// Logged, as the engine does for what a native message or an event throws.
+					Debug.LogException(e);
+				}
+			}
 			Thread.Sleep(33);
 		}
 		Console.WriteLine("quit");

@@ -4,7 +4,8 @@ using System.Threading;
 using UnityEngine;
 
 namespace Shell {
-/// Runs work on a worker thread, and actions queued from any thread in its Update.
+/// Runs work on a worker thread (logging what it throws, as the engine does), and actions queued
+/// from any thread in its Update.
 /// Made on first use, which is on the main thread.
 public class ThreadMB : MonoBehaviour {
 	static ThreadMB s_inst;
@@ -20,7 +21,14 @@ public class ThreadMB : MonoBehaviour {
 
 	public static void RunAsync(Action action) {
 		Create();
-		ThreadPool.QueueUserWorkItem(_ => action());
+		ThreadPool.QueueUserWorkItem(_ => {
+			try {
+				action();
+			}
+			catch (Exception e) {
+				Debug.LogException(e);
+			}
+		});
 	}
 
 	public static void RunOnMainThread(Action action) {

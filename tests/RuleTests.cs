@@ -137,6 +137,17 @@ public class RuleTests {
 			Assert.Empty(Framework.s_xmls.Keys);
 		}
 	}
+
+	[Fact]
+	public void WhatAWorkerThrowsShowsTheErrorBoxAndIsSent() {
+		using (var w = new World()) {
+			File.WriteAllText(w.install + "/assets/Cfg/cfg1.bin", "not zlib");
+			w.Start();
+			Assert.True(w.Until(() => GameObject.Find("/Global/Canvas/Error")));
+			Assert.StartsWith("ZlibException", w.Text("/Global/Canvas/Error/Text"));
+			Assert.True(w.Until(() => w.Stats().Contains("/client-log/new  ZlibException")));
+		}
+	}
 }
 
 } // namespace Tests

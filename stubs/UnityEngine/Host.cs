@@ -2,9 +2,11 @@
 // calls, coroutines, Invoke, Destroy at frame end, and the engine's static services.
 using System;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 
 namespace UnityEngine {
 
@@ -41,12 +43,18 @@ public static class Host {
 	internal static List<Co> s_lstInvoke = new List<Co>();
 	internal static List<Object> s_lstDestroy = new List<Object>();
 	internal static List<Action> s_lstNextFrame = new List<Action>();
+	/// Logs from other threads, for the log event, which comes on the main thread only.
+	internal static ConcurrentQueue<Action> s_queLog = new ConcurrentQueue<Action>();
+	internal static Thread s_mainThread = Thread.CurrentThread;
 
 	public static bool quit;
 	/// The folder that holds the project's Resources/ (the prefabs).
 	public static string resourcesPath = AppContext.BaseDirectory + "Resources";
 
 	public static void Frame() {
+		Action log;
+		while (s_queLog.TryDequeue(out log))
+			log();
 		foreach (var mb in s_lstMB.ToArray()) {
 			if (!mb || !mb.enabled || !mb.gameObject.activeInHierarchy)
 				continue;
@@ -86,6 +94,8 @@ public static class Host {
 		s_lstInvoke.Clear();
 		s_lstNextFrame.Clear();
 		s_lstDestroy.Clear();
+		s_queLog.Clear();
+		s_mainThread = Thread.CurrentThread;
 		Application.Reset();
 		quit = false;
 	}
@@ -151,7 +161,9 @@ public static class Application {
 	}
 
 	internal static void Log(string condition, string stackTrace, LogType type) {
-		if (logMessageReceived != null)
+		if (Thread.CurrentThread != Host.s_mainThread)
+			Host.s_queLog.Enqueue(() => Log(condition, stackTrace, type));
+		else if (logMessageReceived != null)
 			logMessageReceived(condition, stackTrace, type);
 	}
 
