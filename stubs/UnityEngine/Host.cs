@@ -42,9 +42,9 @@ public static class Host {
 	internal static List<Co> s_lstCo = new List<Co>();
 	internal static List<Co> s_lstInvoke = new List<Co>();
 	internal static List<Object> s_lstDestroy = new List<Object>();
-	internal static List<Action> s_lstNextFrame = new List<Action>();
-	/// Logs from other threads, for the log event, which comes on the main thread only.
-	internal static ConcurrentQueue<Action> s_queLog = new ConcurrentQueue<Action>();
+	/// Work for the next frame, from any thread (scene loads; logs, whose event comes on the
+	/// main thread only).
+	internal static ConcurrentQueue<Action> s_queNextFrame = new ConcurrentQueue<Action>();
 	internal static Thread s_mainThread = Thread.CurrentThread;
 
 	public static bool quit;
@@ -52,9 +52,6 @@ public static class Host {
 	public static string resourcesPath = AppContext.BaseDirectory + "Resources";
 
 	public static void Frame() {
-		Action log;
-		while (s_queLog.TryDequeue(out log))
-			log();
 		foreach (var mb in s_lstMB.ToArray()) {
 			if (!mb || !mb.enabled || !mb.gameObject.activeInHierarchy)
 				continue;
@@ -76,10 +73,9 @@ public static class Host {
 				co.owner.Call(co.method);
 			}
 		}
-		var lstAction = s_lstNextFrame.ToArray();
-		s_lstNextFrame.Clear();
-		foreach (var a in lstAction)
-			a();
+		Action action;
+		while (s_queNextFrame.TryDequeue(out action))
+			action();
 		foreach (var o in s_lstDestroy.ToArray())
 			DestroyNow(o);
 		s_lstDestroy.Clear();
@@ -92,9 +88,8 @@ public static class Host {
 			DestroyNow(go);
 		s_lstCo.Clear();
 		s_lstInvoke.Clear();
-		s_lstNextFrame.Clear();
+		s_queNextFrame.Clear();
 		s_lstDestroy.Clear();
-		s_queLog.Clear();
 		s_mainThread = Thread.CurrentThread;
 		Application.Reset();
 		quit = false;
@@ -162,7 +157,7 @@ public static class Application {
 
 	internal static void Log(string condition, string stackTrace, LogType type) {
 		if (Thread.CurrentThread != Host.s_mainThread)
-			Host.s_queLog.Enqueue(() => Log(condition, stackTrace, type));
+			Host.s_queNextFrame.Enqueue(() => Log(condition, stackTrace, type));
 		else if (logMessageReceived != null)
 			logMessageReceived(condition, stackTrace, type);
 	}
@@ -513,7 +508,7 @@ public static class SceneManager {
 	/// A new scene is empty: only objects under DontDestroyOnLoad stay.
 	public static AsyncOperation LoadSceneAsync(string sceneName) {
 		var op = new AsyncOperation();
-		Host.s_lstNextFrame.Add(() => {
+		Host.s_queNextFrame.Enqueue(() => {
 			foreach (var go in Host.s_lstRoot.ToArray()) {
 				if (!go._keep)
 					Host.DestroyNow(go);
