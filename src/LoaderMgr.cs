@@ -56,7 +56,8 @@ public class LoaderNode {
 		var ab = acr.assetBundle;
 		var op = UnityEngine.SceneManagement.SceneManager.LoadSceneAsync(shortPath);
 		yield return op;
-		ab.Unload(false);
+		if (ab != null)
+			ab.Unload(false);
 		LoaderMgr.OnLoadNode(this);
 	}
 
@@ -66,6 +67,7 @@ public class LoaderNode {
 		yield return acr;
 		if (acr.assetBundle == null) {
 			Debug.LogError("load fail " + file);
+			LoaderMgr.OnLoadNode(this);
 			yield break;
 		}
 		var ab = acr.assetBundle;
@@ -86,6 +88,7 @@ public class LoaderNode {
 
 		if (req.asset == null) {
 			Debug.LogError("load fail " + file);
+			LoaderMgr.OnLoadNode(this);
 			yield break;
 		}
 		

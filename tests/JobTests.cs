@@ -259,6 +259,17 @@ public class JobTests {
 			Assert.Equal(new[] { "Shell/MsgBox", "img/hero", "Town" }, lstLoaded.Select(n => n.shortPath));
 			Assert.IsType<GameObject>(lstLoaded[0].GetObj());
 			Assert.IsType<Texture2D>(lstLoaded[1].GetObj());
+			// A path that is missing is handed on with no object, gives its slot back and may
+			// be asked for again.
+			lstLoaded.Clear();
+			LoaderMgr.Add(0, "Shell/None", true);
+			LoaderMgr.Add(0, "img/none", false);
+			LoaderMgr.Add(1, "None", false);
+			Assert.True(w.Until(() => lstLoaded.Count == 3));
+			LoaderMgr.Add(0, "Shell/None", true);
+			Assert.True(w.Until(() => lstLoaded.Count == 4));
+			Assert.Equal(new[] { "Shell/None", "img/none", "None", "Shell/None" }, lstLoaded.Select(n => n.shortPath));
+			Assert.Null(lstLoaded[1].GetObj());
 			LoaderMgr.SetMaxWWWCount(3);
 		}
 	}
