@@ -48,7 +48,7 @@ public static class FileMgr {
 	}
 
 	public static Dictionary<string, FileItem> ParseResList(string content) {
-		var lstRes = new Dictionary<string, FileItem>();
+		var dicRes = new Dictionary<string, FileItem>();
 		using (var reader = new StringReader(content)) {
 			while (reader.Peek() >= 0) {
 				var line = reader.ReadLine();
@@ -63,11 +63,11 @@ public static class FileMgr {
 					item.size = size;
 					item.crc = crc;
 					item.shortFile = file;
-					lstRes[file] = item;
+					dicRes[file] = item;
 				}
 			}
 		}
-		return lstRes;
+		return dicRes;
 	}
 
 	public static void SetResList(Dictionary<string, FileItem> resDic) {

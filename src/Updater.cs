@@ -45,8 +45,8 @@
               go.name = "Updater";
               GameObject goCanvas = GameObject.Find("/Global/Canvas");
               go.transform.SetParent(goCanvas.transform, false);
-              Updater role = go.GetComponent<Updater>();
-              role.Init();
+              Updater updater = go.GetComponent<Updater>();
+              updater.Init();
           }
 
           private void Init()
@@ -224,10 +224,10 @@
                   loader.Add("ResList.txt");
                   loader.onAllFinish = delegate()
                   {
-                      Json jsonCacheSmallConfig = new Json();
-                      jsonCacheSmallConfig.Init(loader.GetNodeByIdx(0).text);
+                      Json jsonApkSmallConfig = new Json();
+                      jsonApkSmallConfig.Init(loader.GetNodeByIdx(0).text);
 
-                      if (jsonCacheSmallConfig.GetStr("crcBigConfig", string.Empty) != jsonRawSmallConfig.GetStr("crcBigConfig", string.Empty))
+                      if (jsonApkSmallConfig.GetStr("crcBigConfig", string.Empty) != jsonRawSmallConfig.GetStr("crcBigConfig", string.Empty))
                       {
                           if (!File.Exists(rawBigConfigFile))
                           {
@@ -243,7 +243,7 @@
                           }
                       }
 
-                      if (jsonCacheSmallConfig.GetStr("crcResList", string.Empty) != jsonRawSmallConfig.GetStr("crcResList", string.Empty))
+                      if (jsonApkSmallConfig.GetStr("crcResList", string.Empty) != jsonRawSmallConfig.GetStr("crcResList", string.Empty))
                       {
                           if (!File.Exists(rawResListFile))
                           {
@@ -266,19 +266,19 @@
                       else
                       {
                           Dictionary<string, FileItem> dicRawResList = FileMgr.ParseResList(File.ReadAllText(rawResListFile));
-                          Dictionary<string, FileItem> dicCacheResList = FileMgr.ParseResList(loader.GetNodeByIdx(1).text);
+                          Dictionary<string, FileItem> dicApkResList = FileMgr.ParseResList(loader.GetNodeByIdx(1).text);
 
                           foreach (KeyValuePair<string, FileItem> kv in dicRawResList)
                           {
                               string crcRaw = kv.Value.crc;
-                              string crcCache = string.Empty;
+                              string crcApk = string.Empty;
                               FileItem fItem = null;
-                              dicCacheResList.TryGetValue(kv.Key, out fItem);
+                              dicApkResList.TryGetValue(kv.Key, out fItem);
                               if (fItem != null)
                               {
-                                  crcCache = fItem.crc;
+                                  crcApk = fItem.crc;
                               }
-                              if (crcRaw != crcCache)
+                              if (crcRaw != crcApk)
                               {
                                   if (!File.Exists(FileMgr.GetCacheRawPath() + "/" + kv.Key))
                                   {
@@ -470,34 +470,34 @@
               loader.Add("ResList.txt");
               loader.onOneFinish = delegate(WWW www)
               {
-                  Dictionary<string, FileItem> dicRemoteResList = FileMgr.ParseResList(www.text);
-                  Dictionary<string, FileItem> dicLocalResList = FileMgr.ParseResList(File.ReadAllText(FileMgr.GetCachePath() + "/ResList.txt"));
+                  Dictionary<string, FileItem> dicLocalResList = FileMgr.ParseResList(www.text);
+                  Dictionary<string, FileItem> dicRemoteResList = FileMgr.ParseResList(File.ReadAllText(FileMgr.GetCachePath() + "/ResList.txt"));
 
-                  bool hascfg0 = IsChanged(dicRemoteResList, dicLocalResList, "Cfg/cfg0.bin");
-                  bool hascfg1 = IsChanged(dicRemoteResList, dicLocalResList, "Cfg/cfg1.bin");
+                  bool hascfg0 = IsChanged(dicLocalResList, dicRemoteResList, "Cfg/cfg0.bin");
+                  bool hascfg1 = IsChanged(dicLocalResList, dicRemoteResList, "Cfg/cfg1.bin");
 
                   List<FileItem> downs = new List<FileItem>();
                   List<FileItem> del = new List<FileItem>();
-                  foreach (KeyValuePair<string, FileItem> kv in dicLocalResList)
+                  foreach (KeyValuePair<string, FileItem> kv in dicRemoteResList)
                   {
-                      FileItem fLocal = kv.Value;
-                      if (dicRemoteResList.ContainsKey(kv.Key))
+                      FileItem fRemote = kv.Value;
+                      if (dicLocalResList.ContainsKey(kv.Key))
                       {
-                          FileItem fRemote = dicRemoteResList[kv.Key];
+                          FileItem fLocal = dicLocalResList[kv.Key];
                           if (fRemote.crc != fLocal.crc)
                           {
-                              downs.Add(fLocal);
+                              downs.Add(fRemote);
                           }
                       }
                       else
                       {
-                          downs.Add(fLocal);
+                          downs.Add(fRemote);
                       }
                   }
 
-                  foreach (KeyValuePair<string, FileItem> kv in dicRemoteResList)
+                  foreach (KeyValuePair<string, FileItem> kv in dicLocalResList)
                   {
-                      if (!dicLocalResList.ContainsKey(kv.Key))
+                      if (!dicRemoteResList.ContainsKey(kv.Key))
                       {
                           del.Add(kv.Value);
                       }
