@@ -139,8 +139,7 @@ public static class FileMgr {
 	}
 
 	public static string GetWWWApkPath(string shortPath) {
-		var full = _streamingPath + "/" + shortPath;	
-		return full;
+		return _streamingPath + "/" + shortPath;
 	}
 
 	public static string GetABPath(string shortPath) {

@@ -49,8 +49,7 @@ public class Framework : MonoBehaviour {
 
 	public static DataTable QueryDB(string sql, List<string> columns) {
 		var db = GetDB();
-		DataTable result = db.ExecuteQuery(sql, columns);
-		return result;
+		return db.ExecuteQuery(sql, columns);
 	}
 
 	public static Shader FindShader(string file) {
@@ -204,7 +203,7 @@ public class Framework : MonoBehaviour {
 		s_version = s_sdk.GetVersionInfo();
 		s_log = s_version.GetStr("log", s_log);
 		ShellData.Load();
-		var clientIdx = (int)ShellData.GetInt("clientIdx", -1);
+		var clientIdx = ShellData.GetInt("clientIdx", -1);
 		if (clientIdx == 0 || clientIdx == 1) {
 			s_version.SetInt("clientIdx", clientIdx);
 		}
@@ -219,7 +218,7 @@ public class Framework : MonoBehaviour {
 	}
 
 	void AdjustResolution() {
-		var resolution = (int)ShellData.GetInt("resolution", 0);
+		var resolution = ShellData.GetInt("resolution", 0);
 		if (resolution == 0) //不指定resolution则使用原始分辨率
 			return;
 		
@@ -287,9 +286,7 @@ public class Framework : MonoBehaviour {
 		if (!((IDictionary)s_xmls).Contains(name)) {
 			Debug.LogError(name +" xml not found");
 		}
-		var data = s_xmls[name];
-		var node = new JsonNodeRead(data);
-		return node;
+		return new JsonNodeRead(s_xmls[name]);
 	}
 	
 	public static void ClearAllCache() {
@@ -330,7 +327,7 @@ public class Framework : MonoBehaviour {
 		if (sendAnalyze != 1) {
 			return;
 		}
-		if (once && (int)ShellData.GetInt(key, 0) != 0) {
+		if (once && ShellData.GetInt(key, 0) != 0) {
 			return;
 		}
 		

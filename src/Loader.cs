@@ -284,10 +284,7 @@ namespace Shell
 					// merged last.
 					lock (s_lock)
 					{
-						
-						ICollection<string> Ls = json.Keys;
-						
-						foreach (string name in Ls)
+						foreach (string name in json.Keys)
 						{
 							// Only the first element stored under each top-level key is kept.
 							var value = json[name][0];

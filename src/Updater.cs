@@ -41,7 +41,7 @@
           public static void Begin()
           {
               s_changed = false;
-              GameObject go = UnityEngine.Object.Instantiate(Resources.Load("Shell/Updater") as GameObject) as GameObject;
+              GameObject go = UnityEngine.Object.Instantiate(Resources.Load("Shell/Updater") as GameObject);
               go.name = "Updater";
               GameObject goCanvas = GameObject.Find("/Global/Canvas");
               go.transform.SetParent(goCanvas.transform, false);
@@ -79,12 +79,9 @@
               loader.Add("banwen.png");
               loader.onAllFinish = delegate()
               {
-                  Texture2D t = loader.GetNodeByIdx(0).texture;
-                  _riBg.texture = t;
-                  t = loader.GetNodeByIdx(1).texture;
-                  _riDiZhi.texture = t;
-                  t = loader.GetNodeByIdx(2).texture;
-                  _riBanWen.texture = t;
+                  _riBg.texture = loader.GetNodeByIdx(0).texture;
+                  _riDiZhi.texture = loader.GetNodeByIdx(1).texture;
+                  _riBanWen.texture = loader.GetNodeByIdx(2).texture;
                   LoadUpdaterText();
               };
               loader.Begin();
@@ -458,8 +455,7 @@
                   crcRemote = item.crc;
               }
 
-              bool isChanged = crcRemote != crcLocal;
-              return isChanged;
+              return crcRemote != crcLocal;
           }
 
           private void LoadLocalResList(Json jsonRemoteSmallConfig)
@@ -784,8 +780,7 @@
                   percent = 0.001f;
               }
               _rtProgressMask.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, _maskWidth * percent);
-              string p = string.Empty + (int)(percent * 1000) / 10.0f + "%";
-              _tProgress.text = p;
+              _tProgress.text = string.Empty + (int)(percent * 1000) / 10.0f + "%";
           }
 
           private string GetKMB(long size)
